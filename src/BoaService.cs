@@ -41,7 +41,7 @@ namespace ValdeVo
 
             // Paths are built from the running executable's folder, because a service's current
             // directory is not the install folder.
-            string programDir = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string programDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             StartInfo.FileName = programDir + @"\pdfaPilot.exe";
             Conf = programDir + @"\pdfaPilotService.conf";
             StartInfo.WorkingDirectory = programDir;
