@@ -109,6 +109,8 @@ namespace ValdeVo
                 Stream responseStream = webResponse.GetResponseStream();
                 StreamReader reader = new StreamReader(responseStream);
                 string responseMessage = reader.ReadToEnd();
+                reader.Close();
+                webResponse.Close();
 
                 return true;
             }

@@ -89,9 +89,13 @@ namespace ValdeVo
             {
                 sc.Start(args);
                 // Waits only until the service leaves Stopped, so returning does not mean it
-                // reached Running.
+                // reached Running; one that is still Stopped after 30 seconds failed to start,
+                // and Main exits 103.
+                int seconds = 0;
                 while (sc.Status == ServiceControllerStatus.Stopped)
                 {
+                    if (++seconds > 30)
+                        throw new System.ServiceProcess.TimeoutException("Service did not start");
                     Thread.Sleep(1000);
                     sc.Refresh();
                 }
@@ -132,8 +136,9 @@ namespace ValdeVo
                 ManagementPath sname = new ManagementPath("Win32_Service.Name='" + ServiceName + "'");
                 ManagementObject service = new ManagementObject(sname);
                 // ChangeStartMode takes "Automatic", "Manual" or "Disabled", the values Main
-                // checks for.
-                service.InvokeMethod("ChangeStartMode", new object[] { type });
+                // checks for, and returns 0 on success.
+                if (Convert.ToUInt32(service.InvokeMethod("ChangeStartMode", new object[] { type })) != 0)
+                    Environment.Exit(103);
             }
             catch (Exception)
             {
