@@ -6,7 +6,7 @@ using Xunit;
 namespace ValdeVo.Tests
 {
     /// <summary>
-    /// Jobs 4 and 5: Main's control commands, whose Windows APIs Mono does not implement
+    /// Main's control commands, whose Windows APIs Mono does not implement
     /// </summary>
     public class ProgramTests
     {

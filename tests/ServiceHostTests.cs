@@ -8,7 +8,7 @@ using Xunit;
 namespace ValdeVo.Tests
 {
     /// <summary>
-    /// Jobs 1 and 2: one service run and stopped by Mono's service host, as the README runs it
+    /// One service run and stopped by Mono's service host, as the README runs it
     /// </summary>
     public class ServiceHostTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace ValdeVo.Tests
 {
     /// <summary>
-    /// The rules the service jobs rest on, through each service's own OnStart and OnStop as the
+    /// The rules the services rest on, through each service's own OnStart and OnStop as the
     /// service host calls them, with the stand-in engine beside BoaService.exe
     /// </summary>
     public class ServiceRulesTests : IDisposable
