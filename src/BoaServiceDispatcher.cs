@@ -48,18 +48,18 @@ namespace ValdeVo
 			if (File.Exists(Conf))
 			{
 				string[] confLines = File.ReadAllLines(Conf);
-				bool hit = false;
+				bool inSection = false;
 				foreach (string line in confLines)
 				{
 					// Only lines inside the [DISPATCHER] section count; the section ends at
 					// [SATELLITE] or [SERVER].
 					if (line == "[DISPATCHER]")
-						hit = true;
+						inSection = true;
 					if (line == "[SATELLITE]" ||
 						line == "[SERVER]")
-						hit = false;
+						inSection = false;
 					// Option lines must start with "-"; blank lines and comments are skipped.
-					if (hit && line.StartsWith("-"))
+					if (inSection && line.StartsWith("-"))
 					{
 						if (line.Contains("--port="))
 							Port = line.Substring(7);

@@ -48,17 +48,17 @@ namespace ValdeVo
 			if (File.Exists(Conf))
 			{
 				string[] confLines = File.ReadAllLines(Conf);
-				bool hit = false;
+				bool inSection = false;
 				foreach (string line in confLines)
 				{
 					// Only lines inside the [SATELLITE] section count; the section ends at
 					// [DISPATCHER] or [SERVER].
 					if (line == "[SATELLITE]")
-						hit = true;
+						inSection = true;
 					if (line == "[DISPATCHER]" ||
 						line == "[SERVER]")
-						hit = false;
-					if (hit && line.StartsWith("-"))
+						inSection = false;
+					if (inSection && line.StartsWith("-"))
 					{
 						if (line.Contains("--port="))
 							Port = line.Substring(7);

@@ -48,17 +48,17 @@ namespace ValdeVo
 			if (File.Exists(Conf))
 			{
 				string[] confLines = File.ReadAllLines(Conf);
-				bool hit = false;
+				bool inSection = false;
 				foreach (string line in confLines)
 				{
 					// Only lines inside the [SERVER] section count; the section ends at
 					// [DISPATCHER] or [SATELLITE].
 					if (line == "[SERVER]")
-						hit = true;
+						inSection = true;
 					if (line == "[DISPATCHER]" ||
 						line == "[SATELLITE]")
-						hit = false;
-					if (hit && line.StartsWith("-"))
+						inSection = false;
+					if (inSection && line.StartsWith("-"))
 					{
 						if (line.Contains("--port="))
 							Port = line.Substring(7);
