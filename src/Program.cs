@@ -54,12 +54,12 @@ namespace ValdeVo
 
                         if (argv[0] == "--start")
                         {
-                            ArrayList temp = new ArrayList();
+                            ArrayList startArgs = new ArrayList();
                             // Everything after the service name is passed on as start parameters,
                             // reaching OnStart as args.
                             for (int i = 2; i < argv.Length; i++)
-                                temp.Add(argv[i]);
-                            Start(temp.ToArray(typeof(string)) as string[]);
+                                startArgs.Add(argv[i]);
+                            Start(startArgs.ToArray(typeof(string)) as string[]);
                         }
                         else if (argv[0] == "--stop")
                             Stop();
@@ -123,7 +123,7 @@ namespace ValdeVo
             }
             catch (Exception)
             {
-                Environment.Exit((int)9);
+                Environment.Exit(9);
             }
         }
 
@@ -133,8 +133,8 @@ namespace ValdeVo
             {
                 // The name goes straight into the WMI object path, so it must not contain a single
                 // quote.
-                ManagementPath sname = new ManagementPath("Win32_Service.Name='" + ServiceName + "'");
-                ManagementObject service = new ManagementObject(sname);
+                ManagementPath servicePath = new ManagementPath("Win32_Service.Name='" + ServiceName + "'");
+                ManagementObject service = new ManagementObject(servicePath);
                 // ChangeStartMode takes "Automatic", "Manual" or "Disabled", the values Main
                 // checks for, and returns 0 on success.
                 if (Convert.ToUInt32(service.InvokeMethod("ChangeStartMode", new object[] { type })) != 0)
