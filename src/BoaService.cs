@@ -108,7 +108,7 @@ namespace ValdeVo
                 WebResponse webResponse = request.GetResponse();
                 Stream responseStream = webResponse.GetResponseStream();
                 StreamReader reader = new StreamReader(responseStream);
-                string responseMessage = reader.ReadToEnd();
+                reader.ReadToEnd();
                 reader.Close();
                 webResponse.Close();
 
@@ -128,8 +128,8 @@ namespace ValdeVo
 			BoaEventLog = new EventLog();
             BoaEventLog.Source = EventSource;
 
-			((System.ComponentModel.ISupportInitialize)(BoaEventLog)).BeginInit();
-			((System.ComponentModel.ISupportInitialize)(BoaEventLog)).EndInit();
+			BoaEventLog.BeginInit();
+			BoaEventLog.EndInit();
 
 			// Create the source, if it does not already exist.
 			if(!EventLog.SourceExists(BoaEventLog.Source))
